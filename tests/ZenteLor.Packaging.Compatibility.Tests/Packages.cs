@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition.Hosting;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using ZenteLor.Packaging;
+using ZenteLor.Packaging.Compatibility;
+using ZenteLor.UserReport;
+
+namespace ZenteLor.Packaging.Compatibility.Tests
+{
+	// Builds packages as the host reads them, and takes the milestones as the host composes them.
+	public static class Packages
+	{
+		public const string Perf = "http://schemas.zentelor.net/dotret/v5/performance";
+		public const string Core = "http://schemas.zentelor.net/dotret/v5/core";
+		public static readonly XNamespace P = Perf, C = Core;
+
+		private static readonly CompositionContainer Container =
+			new CompositionContainer(new DirectoryCatalog(AppContext.BaseDirectory, "ZenteLor.Packaging.Compatibility.dll"));
+
+		public static IPackageProjectMilestone Milestone(string version) =>
+			Container.GetExports<IPackageProjectMilestone, IDictionary<string, object>>().Single(e => (string)e.Metadata["Version"] == version).Value;
+
+		public static ProjectPackagePart Package(params (string path, string text)[] entries)
+		{
+			var stream = new MemoryStream();
+			using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
+			{
+				foreach (var (path, text) in entries.Prepend(("version", "8.0.0.0")))
+				{
+					using var writer = new StreamWriter(zip.CreateEntry(path).Open(), Encoding.UTF8);
+					writer.Write(text);
+				}
+			}
+			stream.Position = 0;
+			return ProjectPackagePart.Open(stream);
+		}
+
+		// The performance hub of a facility model, in the performance and core namespaces.
+		public static (string, string) Hub(string inner) =>
+			("facility/PerformanceHub.xml", $"<PerformanceHub xmlns='{Perf}' xmlns:c='{Core}'>{inner}</PerformanceHub>");
+
+		public static ProjectPackagePart Apply(string version, ProjectPackagePart package, Report report = null)
+		{
+			Milestone(version).ApplyChange(package, report ?? new Report());
+			return package;
+		}
+
+		// An entry of the package as its save writes it.
+		public static XDocument Saved(ProjectPackagePart package, string path)
+		{
+			var stream = new MemoryStream();
+			package.Save(stream);
+			using var zip = new ZipArchive(stream, ZipArchiveMode.Read);
+			return XDocument.Load(zip.GetEntry(path).Open());
+		}
+	}
+}
