@@ -24,14 +24,21 @@ namespace ZenteLor.Packaging
 
 		public ModelDocument Document { get; }
 
-		public XDocument GetElementDocument(Element element) => package.Load(folder + element.Name + ".xml",
-			contents => XDocument.Load(new MemoryStream(contents)),
-			document =>
-			{
-				var stream = new MemoryStream();
-				document.Save(stream);
-				return stream.ToArray();
-			});
+		// The element's document; the package's save writes it back where it has changed.
+		public XDocument GetElementDocument(Element element)
+		{
+			var path = folder + element.Name + ".xml";
+			var original = package.Read(path);
+			return package.Load(path,
+				contents => XDocument.Load(new MemoryStream(contents)),
+				document =>
+				{
+					if (XNode.DeepEquals(document, XDocument.Load(new MemoryStream(original)))) return original;
+					var stream = new MemoryStream();
+					document.Save(stream);
+					return stream.ToArray();
+				});
+		}
 
 		// A model is there when the package holds an entry under its folder.
 		protected static bool TryOpen<T>(ProjectPackagePart package, string folder, System.Func<T> create, out T part) where T : ProjectModelPackagePart
