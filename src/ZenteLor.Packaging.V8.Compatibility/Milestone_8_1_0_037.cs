@@ -6,7 +6,7 @@ using System.Xml.Linq;
 namespace ZenteLor.Packaging.Compatibility
 {
     [Export(typeof(IPackageProjectMilestone))]
-    [ExportMetadata("Version", "8.1.0.31")]
+    [ExportMetadata("Version", "8.1.0.37")]
     public class Milestone_8_1_0_037 : IPackageProjectMilestone
     {
         public void ApplyChange(

@@ -92,7 +92,7 @@ namespace ZenteLor.Packaging.Compatibility {
         durationCol.SetAttributeValue("BeginColumn", beginCol.Attribute(coreIdAtt).Value);
         durationCol.SetAttributeValue("EndColumn", sourceColumn.Attribute(coreIdAtt).Value);
         durationCol.SetAttributeValue("DependOn", columbBehaviorEle.Attribute(coreIdAtt).Value);
-        durationCol.SetAttributeValue("ColumnDependencies", $"{beginCol.Attribute(coreIdAtt)},{sourceColumn.Attribute(coreIdAtt)}");
+        durationCol.SetAttributeValue("ColumnDependencies", $"{beginCol.Attribute(coreIdAtt).Value},{sourceColumn.Attribute(coreIdAtt).Value}");
         behaviorsListEle.Add(new XElement(coreNs + "XEntry", durationCol));
 
         try {
@@ -126,6 +126,7 @@ namespace ZenteLor.Packaging.Compatibility {
                   widthEle.SetAttributeValue("value", ToGuidString(widths));
                   visibleEle.SetAttributeValue("value", ToGuidString(visibilities));
                   data.contents = Encoding.UTF8.GetBytes(uiDoc.ToString());
+                  projectPart.SetSupplement(data.name, data.contents);
                   return;
                 }
               }

@@ -43,6 +43,8 @@ namespace ZenteLor.Packaging
 			return true;
 		}
 
+		public void SetSupplement(string name, byte[] contents) => entries["supplements/" + name] = contents;
+
 		public void Save(Stream stream)
 		{
 			foreach (var (path, item) in live) entries[path] = item.write();

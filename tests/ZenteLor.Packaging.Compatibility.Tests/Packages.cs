@@ -40,15 +40,19 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 			return ProjectPackagePart.Open(stream);
 		}
 
-		// The performance hub of a facility model, in the performance and core namespaces.
-		public static (string, string) Hub(string inner) =>
-			("facility/PerformanceHub.xml", $"<PerformanceHub xmlns='{Perf}' xmlns:c='{Core}'>{inner}</PerformanceHub>");
+		// A model element's document, its root in that namespace, "c" the core namespace.
+		public static (string, string) Doc(string path, string ns, string inner, string root = "Model") =>
+			(path, $"<{root} xmlns='{ns}' xmlns:c='{Core}'>{inner}</{root}>");
+
+		public static (string, string) Hub(string inner) => Doc("facility/PerformanceHub.xml", Perf, inner, "PerformanceHub");
 
 		public static ProjectPackagePart Apply(string version, ProjectPackagePart package, Report report = null)
 		{
 			Milestone(version).ApplyChange(package, report ?? new Report());
 			return package;
 		}
+
+		public static XDocument SavedHub(ProjectPackagePart package) => Saved(package, "facility/PerformanceHub.xml");
 
 		// An entry of the package as its save writes it.
 		public static XDocument Saved(ProjectPackagePart package, string path)

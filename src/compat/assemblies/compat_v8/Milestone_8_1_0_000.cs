@@ -53,7 +53,7 @@ namespace ZenteLor.Packaging.Compatibility
 						if (idAttribute == null)
 						{
 							// We are setting the id, because prior to adding NASA, we did not keep it.
-							weatherEle.SetAttributeValue(coreNs + "Id", oldId);
+							weatherEle.SetAttributeValue(coreNs + "id", oldId);
 						}
 						else
 						{
