@@ -17,6 +17,20 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 		private static readonly XNamespace E = EnergyNs;
 
 		[Fact]
+		public void TemporaryDataPackagesAreDroppedAndKnownFuelUnitsFixed()
+		{
+			Guid temporary = Guid.NewGuid(), kept = Guid.NewGuid();
+			var package = Apply("8.0.1.29", Package(
+				("tables/index.xml", $"<ContentTableIndex><DataPackage Id='{temporary}' IsTemporary='true'/><DataPackage Id='{kept}'/></ContentTableIndex>"),
+				Hub("<SourceColumn Fuel='21e9ef08-891a-4926-989c-006e8c97029a' Unit='Volume.Liter'/><SourceColumn Fuel='00000000-0000-0000-0000-000000000001' Unit='Volume.Liter'/>")));
+
+			Assert.Equal(new[] { kept.ToString() }, Saved(package, "tables/index.xml").Root.Elements().Select(p => (string)p.Attribute("Id")));
+			var columns = SavedHub(package).Descendants(P + "SourceColumn").ToList();
+			Assert.Equal(new[] { "Mass.Kilogram", "Volume.Liter" }, columns.Select(c => (string)c.Attribute("Unit")));
+			Assert.Equal(new[] { "{{xKilogramSymbol}}", null }, columns.Select(c => (string)c.Attribute("TextualUnit")));
+		}
+
+		[Fact]
 		public void NasaWeatherTableWithoutIdGetsTheIdItsInputOwns()
 		{
 			var hub = SavedHub(Apply("8.1.0.0", Package(Hub(
@@ -38,6 +52,55 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 		}
 
 		[Fact]
+		public void PerformanceFiltersOfAnalyticsAreMerged()
+		{
+			const string Portfolio = "http://schemas.zentelor.net/dotret/v5/portfolio";
+			var package = Apply("8.1.0.8", Package(Doc("portfolio/Analytics.xml", Portfolio, "<PerformanceDifferenceFilter/><PerformanceComparisonFilter/><OtherFilter/>")));
+
+			Assert.Equal(new[] { "PerformanceFilter", "PerformanceFilter", "OtherFilter" }, Saved(package, "portfolio/Analytics.xml").Root.Elements().Select(e => e.Name.LocalName));
+		}
+
+		[Fact]
+		public void EnergySourcesGoIntoAListAndAdjustmentsGetMonthlyLines()
+		{
+			var package = Apply("8.1.0.16", Package(
+				Doc("facility/Energy.xml", EnergyNs, "<UserDefinedEnergyModel><Sources><Source/></Sources></UserDefinedEnergyModel>"),
+				Hub("<NonRoutineAdjustment><NonRoutineAdjustmentLine/></NonRoutineAdjustment>")));
+
+			var list = Saved(package, "facility/Energy.xml").Descendants(E + "Sources").Single().Elements().Single();
+			Assert.Equal(("XList", "1", "Source"), (list.Name.LocalName, (string)list.Attribute("absCount"), list.Element("XEntry").Elements().Single().Name.LocalName));
+			var adjustment = SavedHub(package).Descendants(P + "NonRoutineAdjustment").Single();
+			Assert.NotNull(adjustment.Element("AdjustmentLine"));
+			Assert.Equal(Enumerable.Range(1, 12).Select(m => m.ToString()), adjustment.Descendants(C + "MonthlyAdjustmentLine").Select(l => (string)l.Attribute("Month")));
+			Assert.NotNull(adjustment.Element(P + "NonRoutineAdjustment.MonthlyPeriodSpanSettings").Element(P + "PeriodSpanSettings"));
+		}
+
+		[Fact]
+		public void OtherIncomeRateGetsEnergyAndPowerUnits()
+		{
+			var financial = Saved(Apply("8.1.0.20", Package(("facility/Financial.xml", "<Financial xmlns='http://schemas.zentelor.net/dotret/v5/financial' oiRateUnit='EnergyRate./KiloWattHour'/>"))), "facility/Financial.xml").Root;
+
+			Assert.Equal(("EnergyRate./KiloWattHour", "PowerRate./KiloWatt"), ((string)financial.Attribute("oiRateEnergyUnit"), (string)financial.Attribute("oiRatePowerUnit")));
+		}
+
+		[Fact]
+		public void BaselinesGetASeasonFullResultTable()
+		{
+			var hub = SavedHub(Apply("8.1.0.25", Package(Hub("<RegressionBaseline/><RegressionDailyBaseline/>"))));
+
+			Assert.NotNull(hub.Descendants(P + "RegressionBaseline.SeasonFullBaselineResultTable").Single().Element(P + "BehavioralTable").Attribute("Id"));
+			Assert.NotNull(hub.Descendants(P + "RegressionDailyBaseline.SeasonFullBaselineResultTable").Single().Descendants(C + "XList").Single());
+		}
+
+		[Fact]
+		public void CombinedBaselineGetsADailyResultTable()
+		{
+			var hub = SavedHub(Apply("8.1.0.31", Package(Hub("<CombinedBaseline/>"))));
+
+			Assert.Equal("0", (string)hub.Descendants(P + "CombinedBaseline.DailyResultTable").Single().Descendants(C + "XList").Single().Attribute("absCount"));
+		}
+
+		[Fact]
 		public void TrainFreightWeightInUSTonsBecomesKilograms()
 		{
 			var package = Apply("8.1.0.37", Package(Doc("facility/Energy.xml", EnergyNs,
@@ -49,6 +112,39 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 			Assert.Equal("2", (string)fleet[1].Attribute("FreightWeight"));
 			Assert.Equal(new[] { "2", null, null }, fleet.Select(m => (string)m.Attribute("EfficiencyMethod")));
 			Assert.Equal(new[] { "Mass.TonUS", "Mass.Ton", "Mass.Ton" }, fleet.Select(m => (string)m.Attribute("FreightWeightUnit")));
+		}
+
+		[Fact]
+		public void EventLogEndDatesColumnsAndFuelRegressionsAreUpdated()
+		{
+			var hub = SavedHub(Apply("8.1.0.41", Package(Hub(
+				"<EventLogRow EndDate='2020-01-31T00:00:00'/><EventLogRow/><EventLogAdditionalColumn DisplayName='Shift'/><FuelRegressionTuple Regressions='Gas,Oil'/>"))));
+
+			Assert.Equal(new[] { "2020-02-01T00:00:00", null }, hub.Descendants(P + "EventLogRow").Select(r => (string)r.Attribute("EndDate")));
+			var column = hub.Descendants(P + "EventLogAdditionalColumn").Single();
+			Assert.True(Guid.TryParse((string)column.Attribute("Id"), out _));
+			Assert.Equal("Shift", (string)column.Attribute("Name"));
+			var tuple = hub.Descendants(P + "FuelRegressionTuple").Single();
+			Assert.Null(tuple.Attribute("Regressions"));
+			Assert.Equal(new[] { "Gas", "Oil" }, tuple.Descendants("MultiAnalysisTuple").Select(t => (string)t.Attribute("BaseAnalysis")));
+		}
+
+		[Fact]
+		public void OldDurationTypesMapToDateTimeUnitsAndOthersStay()
+		{
+			var hub = SavedHub(Apply("8.1.0.54", Package(Hub(
+				"<BarAndPieGraph DurationType='0'/><BarAndPieGraph DurationType='1'/><BarAndPieGraph DurationType='2'/><BarAndPieGraph DurationType='3'/><TimeSeriesAnalysis DurationType='1'/>"))));
+
+			Assert.Equal(new[] { "5", "4", "6", "3" }, hub.Descendants(P + "BarAndPieGraph").Select(g => (string)g.Attribute("DurationType")));
+			Assert.Equal("4", (string)hub.Descendants(P + "TimeSeriesAnalysis").Single().Attribute("DurationType"));
+		}
+
+		[Fact]
+		public void NonRoutineAdjustmentGetsCusumUpdateSpanSettings()
+		{
+			var hub = SavedHub(Apply("8.1.0.58", Package(Hub("<NonRoutineAdjustment/>"))));
+
+			Assert.Equal("false", (string)hub.Descendants(P + "NonRoutineAdjustment.CusumUpdateSpanSettings").Single().Element(P + "PeriodSpanSettings").Attribute("HasBeginDate"));
 		}
 
 		private static readonly Guid TableId = Guid.NewGuid(), BeginId = Guid.NewGuid(), OtherId = Guid.NewGuid();
@@ -89,6 +185,177 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 			var values = Saved(package, "supplements/ui.xml").Descendants("value").Select(v => (string)v.Attribute("value")).ToList();
 			Assert.Equal($"{OtherId:N};{BeginId:N};{Guid.Parse((string)end.Attribute("Id")):N};{Guid.Parse((string)duration.Attribute("Id")):N}", values[0]);
 			Assert.Equal(new[] { "10;20;0;0", "1;0;1;1" }, values.Skip(1));
+		}
+
+		[Fact]
+		public void WeatherDataGetsEndTimesAndTheNasaInputStartsAtItsFirstRow()
+		{
+			var package = Apply("8.1.0.78", WeatherPackage());
+			((IStoreMilestone)Milestone("8.1.0.78")).ApplyStoreChange(package, new StoreContentManager(package), new DeserializationOutcome());
+
+			var table = new StoreContentManager(package).GetDataPackage(TableId).Table;
+			Assert.Equal(new[] { new DateTime(2020, 1, 3), new DateTime(2020, 1, 2) }, table.Rows.Cast<DataRow>().Select(r => (DateTime)r["end_time"]));
+			var endId = SavedHub(package).Descendants(P + "SourceColumn").Single(c => (string)c.Attribute("CodeName") == "end_time").Attribute("Id").Value;
+			var index = Saved(package, "tables/index.xml").Descendants("Column").Last();
+			Assert.Equal((Guid.Parse(endId).ToString(), "end_time", "Time"), ((string)index.Attribute("Id"), (string)index.Attribute("Name"), (string)index.Attribute("Type")));
+			Assert.Equal(new DateTime(2020, 1, 1), (DateTime)SavedHub(package).Descendants(P + "NasaPowerTableInput").Single().Attribute("StartTime"));
+		}
+
+		[Fact]
+		public void ControlChartLowerBoundBecomesAFlag()
+		{
+			var hub = SavedHub(Apply("8.1.0.82", Package(Hub("<RegressionControlChartLimits HasLowerBound='12'/><RegressionControlChartLimits/>"))));
+
+			Assert.Equal(new[] { "true", "false" }, hub.Descendants(P + "RegressionControlChartLimits").Select(l => (string)l.Attribute("HasLowerBound")));
+		}
+
+		[Fact]
+		public void SolarRadiationBecomesDailyAndGroupedColumnsMerge()
+		{
+			var package = Apply("8.1.0.93", Package(
+				Doc("facility/Site.xml", "http://schemas.zentelor.net/dotret/v5/climate", "<Climate solarRadUnit='SolarRadiation.KWhm2'/>"),
+				Hub(@"<SourceColumn Unit='SolarRadiation.KWhm2'/><LocationClimateData Unit='Temperature.C'/>
+					<SourceTable><SourceTable.Table><BehavioralTable><BehavioralTable.Behaviors><c:XList>
+					<c:XEntry><MergeColumnBehavior c:id='3' CodeName='gross' SourceTable='t1' SourceDataColumn='d1'/></c:XEntry>
+					<c:XEntry><GroupByBehavior><c:XList><c:XEntry><GroupByColumn cuid='u' Name='Gross' CodeName='gross' Type='5' Id='g' c:id='4'/></c:XEntry></c:XList></GroupByBehavior></c:XEntry>
+					</c:XList></BehavioralTable.Behaviors></BehavioralTable></SourceTable.Table></SourceTable>")));
+
+			var hub = SavedHub(package);
+			Assert.Equal("DailySolarRadiation.KWhm2", (string)hub.Descendants(P + "SourceColumn").Single().Attribute("Unit"));
+			Assert.Equal("Temperature.C", (string)hub.Descendants(P + "LocationClimateData").Single().Attribute("Unit"));
+			Assert.Equal("DailySolarRadiation.KWhm2", (string)Saved(package, "facility/Site.xml").Root.Element("{http://schemas.zentelor.net/dotret/v5/climate}Climate").Attribute("solarRadUnit"));
+			Assert.Empty(hub.Descendants(P + "GroupByColumn"));
+			var merged = hub.Descendants(P + "MergeColumnBehavior").Last();
+			Assert.Equal(("gross", "4", "t1", "d1", "3"), ((string)merged.Attribute("CodeName"), (string)merged.Attribute(C + "id"), (string)merged.Attribute("SourceTable"), (string)merged.Attribute("SourceDataColumn"), (string)merged.Attribute("OriginColumn")));
+		}
+
+		[Fact]
+		public void MeterReaderDifferenceColumnsBecomeGroupByColumns()
+		{
+			var hub = SavedHub(Apply("8.1.1.21", Package(Hub(
+				"<GroupByTable><GroupByBehavior><c:XList/></GroupByBehavior><c:XEntry><MeterReaderDifferenceColumnBehavior Id='m' Name='Meter' c:id='6' Other='x'/></c:XEntry></GroupByTable>"))));
+
+			Assert.Empty(hub.Descendants(P + "MeterReaderDifferenceColumnBehavior"));
+			var column = hub.Descendants(C + "XList").Single().Element(C + "XEntry").Element(P + "GroupByColumn");
+			Assert.Equal(("m", "Meter", "6", "69647", null), ((string)column.Attribute("Id"), (string)column.Attribute("Name"), (string)column.Attribute(C + "id"), (string)column.Attribute("Type"), (string)column.Attribute("Other")));
+		}
+
+		[Theory]
+		[InlineData("<DicEntry key='0' value='50'/>", 50)]
+		[InlineData("", 100)]
+		public void EnergyProductionCostThresholdIsStoredPerJoule(string entry, double perMegaWattHour)
+		{
+			var package = Apply("8.2.0.1", Package(
+				Doc("facility/Statistical.xml", "http://schemas.zentelor.net/dotret/v5/risk", $"<sensitivityAnalysis><sensitivityAnalysis.Thresholds><Dic>{entry}</Dic></sensitivityAnalysis.Thresholds></sensitivityAnalysis>"),
+				Hub("<DataSummaryAnalysisGraph/>")));
+
+			var analysis = Saved(package, "facility/Statistical.xml").Root.Elements().Single();
+			Assert.Equal(perMegaWattHour / 3.6e9, (double)analysis.Attribute("EnergyProductionCostThreshold"), 15);
+			Assert.Equal("EnergyRate./MegawattHour", (string)analysis.Attribute("EnergyProductionCostUnit"));
+			var hub = SavedHub(package);
+			Assert.Equal(("10432123", "10432123"), ((string)hub.Root.Attribute(C + "id"), (string)hub.Descendants(P + "DataSummaryAnalysisGraph").Single().Attribute("Performance")));
+		}
+
+		[Fact]
+		public void OnlyNonDailyBaselinesAreNotWeighted()
+		{
+			var hub = SavedHub(Apply("8.2.1.7", Package(Hub("<RegressionBaseline/><RegressionDailyBaseline/>"))));
+
+			Assert.Equal(new[] { "true", "false" }, hub.Root.Elements().Select(b => (string)b.Attribute("IsNotWeighted")));
+		}
+
+		[Fact]
+		public void WasteAndWaterColumnsGetTheirCategories()
+		{
+			var hub = SavedHub(Apply("8.2.1.19", Package(Hub(
+				"<WasteTable><SourceColumn Type='4398' WasteType='7'/><SourceColumn Type='4398' WasteType='3'/></WasteTable><SourceTable TableType='20480' Category='Drinking'/><SourceColumn Type='4399'/>"))));
+
+			var waste = hub.Descendants(P + "WasteTable").Single();
+			Assert.Equal(new[] { ("{{Plastic}}", "{{Recycling}}"), ("{{Fuel}}", null) }, waste.Elements().Select(c => ((string)c.Attribute("Category"), (string)c.Attribute("Category2"))));
+			Assert.Equal(("{{Plastic}}", "{{Recycling}}"), ((string)waste.Attribute("Category"), (string)waste.Attribute("Category2")));
+			Assert.Equal("Drinking", (string)hub.Root.Elements(P + "SourceColumn").Single().Attribute("Category"));
+		}
+
+		[Fact]
+		public void UnsupportedRegressionEquationBecomesTheDefaultWithAWarning()
+		{
+			var report = new Report();
+			var hub = SavedHub(Apply("8.2.1.19", Package(Hub(
+				@"<RegressionRoot Name='Gas'><RegressionBaseline EquationId='4'><RegressionSelectedVariable/><RegressionSelectedVariable/></RegressionBaseline></RegressionRoot>
+				<RegressionRoot Name='Oil'><RegressionDailyBaseline EquationId='4'><RegressionSelectedVariable/></RegressionDailyBaseline></RegressionRoot>")), report));
+
+			Assert.Equal(new[] { "1", "4" }, hub.Descendants().Where(e => e.Attribute("EquationId") != null).Select(b => (string)b.Attribute("EquationId")));
+			var warning = Assert.Single(report.Warnings);
+			Assert.StartsWith("Gas : {{EquationNotSupported}}", warning.message);
+		}
+
+		[Fact]
+		public void FuelCasesMergeColumnsAndGroupByDatesAreRefactored()
+		{
+			var package = Apply("8.2.1.37", Package(
+				Doc("facility/Energy.xml", EnergyNs, @"<UDEnergyModelFuelModel BCFuelConsumption='10' PCFuelConsumption='8' PCInitialCosts='500' BCSelectedFuel='Gas'>
+					<UDEnergyModelFuelModel.BCUserDefinedFuel><Fuel Name='b'/></UDEnergyModelFuelModel.BCUserDefinedFuel><UDEnergyModelFuelModel.PCUserDefinedFuel><Fuel Name='p'/></UDEnergyModelFuelModel.PCUserDefinedFuel></UDEnergyModelFuelModel>"),
+				Hub("<MergeColumnBehavior SourceDataColumn='d1'/><GroupByTable GroupByType='1' UserDefinedBeginDate='x'/><GroupByTable GroupByType='4' UserDefinedBeginDate='x'/>")));
+
+			var model = Saved(package, "facility/Energy.xml").Descendants(E + "UDEnergyModelFuelModel").Single();
+			var baseCase = model.Element(E + "UDEnergyModelFuelModel.BaseCase").Element(E + "UDEnergyModelFuelCaseModel");
+			var proposedCase = model.Element(E + "UDEnergyModelFuelModel.ProposedCase").Element(E + "UDEnergyModelFuelCaseModel");
+			Assert.Equal(("10", "Gas", "b"), ((string)baseCase.Attribute("FuelConsumption"), (string)baseCase.Attribute("SelectedFuel"), (string)baseCase.Element("UDEnergyModelFuelCaseModel.UserDefinedFuel").Element(E + "Fuel").Attribute("Name")));
+			Assert.Equal(("8", "500", "p"), ((string)proposedCase.Attribute("FuelConsumption"), (string)proposedCase.Attribute("InitialCosts"), (string)proposedCase.Element("UDEnergyModelFuelCaseModel.UserDefinedFuel").Element(E + "Fuel").Attribute("Name")));
+			var hub = SavedHub(package);
+			Assert.Equal("d1", (string)hub.Descendants(P + "MergeColumnBehavior").Single().Attribute("OriginColumn"));
+			Assert.Equal(new[] { null, "x" }, hub.Descendants(P + "GroupByTable").Select(g => (string)g.Attribute("UserDefinedBeginDate")));
+		}
+
+		[Fact]
+		public void SolarRadiationColumnsGetUnitsAndIdeogramsGetEnums()
+		{
+			const string Common = "http://schemas.zentelor.net/dotret/v5/common";
+			var package = Apply("8.2.1.42", Package(
+				Hub(@"<SourceColumn Type='37269' TextualUnit='{{xKiloWattHourPerSquareMetrePerDaySymbol}}'/><SourceColumn Type='37269' TextualUnit='{{xKiloWattHourPerSquareFeetPerDaySymbol}}'/>
+					<SourceColumn Type='37269' TextualUnit='{{xKiloWattHourPerSquareFeetPerDaySymbol}}' Unit='Other'/>"),
+				Doc("portfolio/Dashboard.xml", Common, "<DashboardCustomIdeogramPart IsGreen='true' IsArrowUp='false'/>")));
+
+			Assert.Equal(new[] { "KWhm2d", "KWhft2d", "Other" }, SavedHub(package).Descendants(P + "SourceColumn").Select(c => (string)c.Attribute("Unit")));
+			var ideogram = Saved(package, "portfolio/Dashboard.xml").Root.Elements().Single();
+			Assert.Equal(("1", "0"), ((string)ideogram.Attribute("Color"), (string)ideogram.Attribute("Variation")));
+		}
+
+		[Fact]
+		public void ColumnForecastsFollowTheRegressionVariables()
+		{
+			var hub = SavedHub(Apply("8.2.1.58", Package(Hub(
+				@"<RegressionRoot c:id='5'><RegressionSelectedVariable Column='a'/><RegressionSelectedVariable Column='b'/><RegressionReferenceYear><ColumnForecast IndependentColumn='b'/><ColumnForecast IndependentColumn='x'/></RegressionReferenceYear></RegressionRoot>
+				<Forecast Regression='5'><ColumnForecast IndependentColumn='y'/><ColumnForecast IndependentColumn='b'/></Forecast>"))));
+
+			Assert.Equal(new[] { "a", "b", "a", "b" }, hub.Descendants(P + "ColumnForecast").Select(c => (string)c.Attribute("IndependentColumn")));
+		}
+
+		[Fact]
+		public void HeatingAndCoolingCasesTakeTheSystemTypeAndHeatingGetsAnAdvancedMethod()
+		{
+			var package = Apply("8.2.1.100", Package(Doc("facility/Energy.xml", EnergyNs,
+				"<HeatingSystem Type='3'><ClimateControlSystemCase Fuel='Gas' CategoryId='2'/><ClimateControlSystemCase/></HeatingSystem><CoolingSystem Type='2'><CoolingSystemCase/></CoolingSystem>")));
+
+			var energy = Saved(package, "facility/Energy.xml");
+			Assert.Equal(new[] { "3", "3" }, energy.Descendants(E + "ClimateControlSystemCase").Select(c => (string)c.Attribute("Type")));
+			Assert.Equal("2", (string)energy.Descendants(E + "CoolingSystemCase").Single().Attribute("Type"));
+			var heating = energy.Descendants(E + "HeatingSystem").Single();
+			Assert.Equal("1", (string)heating.Attribute("SelectedMethod"));
+			var cases = heating.Element("HeatingSystem.Method2").Element(E + "AdvancedClimateControlSystem").Elements().Select(items => items.Descendants("HeatingSystemCase").Single());
+			Assert.All(cases, c => Assert.Equal(("Gas", "3", "2"), ((string)c.Attribute("Fuel"), (string)c.Attribute("Type"), (string)c.Attribute("CategoryID"))));
+		}
+
+		[Fact]
+		public void APackageWithoutTheElementsTheMilestonesLookForIsLeftAsItWas()
+		{
+			const string other = "<Model xmlns='urn:other'><PerformanceHub/><RegressionBaseline/></Model>";
+			var package = Package(("facility/Other.xml", other), ("portfolio/Other.xml", other));
+
+			Upgrade.Program.Apply(package, new Report());
+
+			Assert.True(XNode.DeepEquals(XDocument.Parse(other), Saved(package, "facility/Other.xml")));
+			Assert.True(XNode.DeepEquals(XDocument.Parse(other), Saved(package, "portfolio/Other.xml")));
 		}
 	}
 }

@@ -4,7 +4,6 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using System.Xml.Linq;
 using ZenteLor.Packaging;
 using ZenteLor.Packaging.Compatibility;
@@ -32,7 +31,7 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 			{
 				foreach (var (path, text) in entries.Prepend(("version", "8.0.0.0")))
 				{
-					using var writer = new StreamWriter(zip.CreateEntry(path).Open(), Encoding.UTF8);
+					using var writer = new StreamWriter(zip.CreateEntry(path).Open());
 					writer.Write(text);
 				}
 			}
