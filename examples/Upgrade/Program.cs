@@ -32,16 +32,20 @@ namespace Upgrade
 			return 0;
 		}
 
+		// The milestones in version order, composed from the compatibility assembly as a host loads its plug-ins.
+		public static IReadOnlyList<(Version version, IPackageProjectMilestone milestone)> Milestones()
+		{
+			var container = new CompositionContainer(new DirectoryCatalog(AppContext.BaseDirectory, "ZenteLor.Packaging.Compatibility.dll"));
+			return container.GetExports<IPackageProjectMilestone, IDictionary<string, object>>()
+				.Select(e => (version: Version.Parse((string)e.Metadata["Version"]), milestone: e.Value))
+				.OrderBy(m => m.version)
+				.ToList();
+		}
+
 		// Applies the milestones newer than the package's version, and returns their versions.
 		public static IReadOnlyList<Version> Apply(ProjectPackagePart package, Report report)
 		{
-			using var catalog = new DirectoryCatalog(AppContext.BaseDirectory, "ZenteLor.Packaging.Compatibility.dll");
-			using var container = new CompositionContainer(catalog);
-			var milestones = container.GetExports<IPackageProjectMilestone, IDictionary<string, object>>()
-				.Select(e => (version: Version.Parse((string)e.Metadata["Version"]), milestone: e.Value))
-				.Where(m => m.version > package.Version)
-				.OrderBy(m => m.version)
-				.ToList();
+			var milestones = Milestones().Where(m => m.version > package.Version).ToList();
 			foreach (var (version, milestone) in milestones)
 			{
 				milestone.ApplyChange(package, report);

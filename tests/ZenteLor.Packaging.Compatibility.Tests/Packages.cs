@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -11,18 +9,15 @@ using ZenteLor.UserReport;
 
 namespace ZenteLor.Packaging.Compatibility.Tests
 {
-	// Builds packages as the host reads them, and takes the milestones as the host composes them.
+	// Builds packages as the host reads them, and takes a milestone as the host composes it.
 	public static class Packages
 	{
 		public const string Perf = "http://schemas.zentelor.net/dotret/v5/performance";
 		public const string Core = "http://schemas.zentelor.net/dotret/v5/core";
 		public static readonly XNamespace P = Perf, C = Core;
 
-		private static readonly CompositionContainer Container =
-			new CompositionContainer(new DirectoryCatalog(AppContext.BaseDirectory, "ZenteLor.Packaging.Compatibility.dll"));
-
 		public static IPackageProjectMilestone Milestone(string version) =>
-			Container.GetExports<IPackageProjectMilestone, IDictionary<string, object>>().Single(e => (string)e.Metadata["Version"] == version).Value;
+			Upgrade.Program.Milestones().Single(m => m.version == Version.Parse(version)).milestone;
 
 		public static ProjectPackagePart Package(params (string path, string text)[] entries)
 		{
