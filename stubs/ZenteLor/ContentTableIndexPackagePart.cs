@@ -32,7 +32,7 @@ namespace ZenteLor.Packaging.V8
 				{
 					Id = Guid.Parse(c.Attribute("Id").Value),
 					Name = c.Attribute("Name").Value,
-					Type = Enum.Parse<StoreDataType>(c.Attribute("Type").Value),
+					Type = new StoreDataType(c.Attribute("Type").Value),
 				}).ToList(),
 			}).ToList(),
 		};

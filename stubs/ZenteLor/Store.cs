@@ -7,9 +7,12 @@ using ZenteLor.Packaging;
 
 namespace ZenteLor.Store
 {
-	public enum StoreDataType
+	// A column's type in the store, by its name as the table index holds it; Time is the one the milestones name.
+	public readonly record struct StoreDataType(string Name)
 	{
-		Time,
+		public static StoreDataType Time { get; } = new StoreDataType("Time");
+
+		public override string ToString() => Name;
 	}
 
 	// What the host learnt while it read the package; the milestones only hand it on.

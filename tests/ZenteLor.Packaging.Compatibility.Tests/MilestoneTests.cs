@@ -163,7 +163,7 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 					<c:XEntry><SourceColumnBehavior c:id='8'><SourceColumnBehavior.Columns><c:XList><c:XEntry><SourceColumn c:id='9' Id='{BeginId}' CodeName='start_time' Type='1025'/></c:XEntry></c:XList></SourceColumnBehavior.Columns></SourceColumnBehavior></c:XEntry>
 					<c:XEntry><DegreeDayColumnBehavior MethodType='0'/></c:XEntry><c:XEntry><DegreeDayColumnBehavior MethodType='1'/></c:XEntry>
 					</c:XList></BehavioralTable.Behaviors></BehavioralTable></WeatherTable.Table></WeatherTable>"),
-				("tables/index.xml", $"<ContentTableIndex><DataPackage Id='{TableId}'><Column Id='{BeginId}' Name='start_time' Type='Time'/></DataPackage></ContentTableIndex>"),
+				("tables/index.xml", $"<ContentTableIndex><DataPackage Id='{TableId}'><Column Id='{BeginId}' Name='start_time' Type='Time'/><Column Id='{OtherId}' Name='temp' Type='Double'/></DataPackage></ContentTableIndex>"),
 				($"tables/{TableId}.xml", tableXml.ToString()),
 				("supplements/ui.xml", $"<ui><view id='me42'><values><value key='ColumnOrder' value='{OtherId};{BeginId}'/><value key='ColumnWidth' value='10;20'/><value key='ColumnVisibility' value='1;0'/></values></view></ui>"));
 		}
@@ -196,8 +196,8 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 			var table = new StoreContentManager(package).GetDataPackage(TableId).Table;
 			Assert.Equal(new[] { new DateTime(2020, 1, 3), new DateTime(2020, 1, 2) }, table.Rows.Cast<DataRow>().Select(r => (DateTime)r["end_time"]));
 			var endId = SavedHub(package).Descendants(P + "SourceColumn").Single(c => (string)c.Attribute("CodeName") == "end_time").Attribute("Id").Value;
-			var index = Saved(package, "tables/index.xml").Descendants("Column").Last();
-			Assert.Equal((Guid.Parse(endId).ToString(), "end_time", "Time"), ((string)index.Attribute("Id"), (string)index.Attribute("Name"), (string)index.Attribute("Type")));
+			var index = Saved(package, "tables/index.xml").Descendants("Column").Select(c => ((string)c.Attribute("Id"), (string)c.Attribute("Name"), (string)c.Attribute("Type")));
+			Assert.Equal(new[] { (BeginId.ToString(), "start_time", "Time"), (OtherId.ToString(), "temp", "Double"), (Guid.Parse(endId).ToString(), "end_time", "Time") }, index);
 			Assert.Equal(new DateTime(2020, 1, 1), (DateTime)SavedHub(package).Descendants(P + "NasaPowerTableInput").Single().Attribute("StartTime"));
 		}
 
