@@ -76,7 +76,7 @@ namespace ZenteLor.Packaging.Compatibility
 
 					if (!string.IsNullOrWhiteSpace(cat))
 					{
-						perfHubDoc.Descendants(ns + "SourceColumn").Execute(c => {
+						table.Descendants(ns + "SourceColumn").Execute(c => {
 							if (c.Attribute("Type")?.Value == 4399.ToString())
 							{
 								c.SetAttributeValue("Category", cat);

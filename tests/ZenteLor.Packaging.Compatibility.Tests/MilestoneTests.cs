@@ -268,12 +268,12 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 		public void WasteAndWaterColumnsGetTheirCategories()
 		{
 			var hub = SavedHub(Apply("8.2.1.19", Package(Hub(
-				"<WasteTable><SourceColumn Type='4398' WasteType='7'/><SourceColumn Type='4398' WasteType='3'/></WasteTable><SourceTable TableType='20480' Category='Drinking'/><SourceColumn Type='4399'/>"))));
+				"<WasteTable><SourceColumn Type='4398' WasteType='7'/><SourceColumn Type='4398' WasteType='3'/></WasteTable><SourceTable TableType='20480' Category='Drinking'><SourceColumn Type='4399'/><SourceColumn Type='5'/></SourceTable><SourceTable TableType='20480' Category='Irrigation'><SourceColumn Type='4399'/></SourceTable>"))));
 
 			var waste = hub.Descendants(P + "WasteTable").Single();
 			Assert.Equal(new[] { ("{{Plastic}}", "{{Recycling}}"), ("{{Fuel}}", null) }, waste.Elements().Select(c => ((string)c.Attribute("Category"), (string)c.Attribute("Category2"))));
 			Assert.Equal(("{{Plastic}}", "{{Recycling}}"), ((string)waste.Attribute("Category"), (string)waste.Attribute("Category2")));
-			Assert.Equal("Drinking", (string)hub.Root.Elements(P + "SourceColumn").Single().Attribute("Category"));
+			Assert.Equal(new[] { "Drinking", null, "Irrigation" }, hub.Root.Elements(P + "SourceTable").Elements().Select(c => (string)c.Attribute("Category")));
 		}
 
 		[Fact]
