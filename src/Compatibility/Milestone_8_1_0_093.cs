@@ -133,7 +133,7 @@ namespace ZenteLor.Packaging.Compatibility
                                 newMergeColumn.SetAttributeValue("OriginColumn", existingColumn.Attribute(coreNs + "id").Value);
                             }
 
-                            groupByColBehavior.Parent.Parent.Add(new XElement(perfNs + "XEntry", newMergeColumn));
+                            groupByColBehavior.Parent.Parent.Add(new XElement(coreNs + "XEntry", newMergeColumn));
                         }
                     }
                 }

@@ -3,6 +3,7 @@ using ZenteLor.Risk;
 using ZenteLor.UserReport;
 using System;
 using System.ComponentModel.Composition;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
@@ -40,7 +41,7 @@ namespace ZenteLor.Packaging.Compatibility
 
                     var energyProdCost = dic.Elements().FirstOrDefault(x => x.Name.LocalName == "DicEntry" && x.Attribute("key")?.Value == ((int)StatisticalAnalysisIndicator.EnergyProductionCost).ToString())?.Attribute("value")?.Value;
 
-                    if (double.TryParse(energyProdCost, out var result))
+                    if (double.TryParse(energyProdCost, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var result))
                     {
                         defaultEnergyCostThreshold = result;
                     }

@@ -21,6 +21,7 @@ namespace ZenteLor.Packaging.Compatibility
             }
 
             var energyNs = XNamespace.Get("http://schemas.zentelor.net/dotret/v5/energyModel");
+            var coreNs = XNamespace.Get("http://schemas.zentelor.net/dotret/v5/core");
             // PROJECT MODEL
             var energyElement = facility.Document.Elements.FirstOrDefault(x => x.Name == "Energy");
             if (energyElement != null)
@@ -38,7 +39,7 @@ namespace ZenteLor.Packaging.Compatibility
                 var cases = climateControlSystem.Descendants(energyNs + "ClimateControlSystemCase").ToList();
                 cases.Execute(x => x.SetAttributeValue("Type", selectedType));
                 climateControlSystem.SetAttributeValue("SelectedMethod", 1); // Direct
-                AddAdvancedMethod(climateControlSystem, cases[0]);
+                AddAdvancedMethod(climateControlSystem, cases.FirstOrDefault());
             }
             void ConvertCoolingSystem(XElement climateControlSystem)
             {
@@ -49,25 +50,25 @@ namespace ZenteLor.Packaging.Compatibility
 
             void AddAdvancedMethod(XElement climateControlSystem, XElement baseCase)
             {
-                var method2 = new XElement("HeatingSystem.Method2");
+                var method2 = new XElement(energyNs + "HeatingSystem.Method2");
                 var advancedSystem = new XElement(energyNs + "AdvancedClimateControlSystem");
-                var baseCaseItems = new XElement("AdvancedClimateControlSystem.BaseCaseItems");
-                var proposedCaseItems = new XElement("AdvancedClimateControlSystem.ProposedCaseItems");
+                var baseCaseItems = new XElement(energyNs + "AdvancedClimateControlSystem.BaseCaseItems");
+                var proposedCaseItems = new XElement(energyNs + "AdvancedClimateControlSystem.ProposedCaseItems");
 
-                var xlist = new XElement("XList");
+                var xlist = new XElement(coreNs + "XList");
                 xlist.Add(new XAttribute("seed", ""));
                 xlist.Add(new XAttribute("absCount", 1));
 
-                var xentry = new XElement("XEntry");
+                var xentry = new XElement(coreNs + "XEntry");
                 xentry.SetAttributeValue("key", "");
 
-                var heatingSystemCase = new XElement("HeatingSystemCase");
-                var selectedFuel = baseCase.Attribute("Fuel")?.Value;
+                var heatingSystemCase = new XElement(energyNs + "HeatingSystemCase");
+                var selectedFuel = baseCase?.Attribute("Fuel")?.Value;
                 heatingSystemCase.SetAttributeValue("Fuel", selectedFuel);
 
-                heatingSystemCase.SetAttributeValue("Type", baseCase.Attribute("Type")?.Value);
+                heatingSystemCase.SetAttributeValue("Type", baseCase?.Attribute("Type")?.Value);
                 heatingSystemCase.SetAttributeValue("CapacityUnit", "Power.Kilowatt");
-                heatingSystemCase.SetAttributeValue("CategoryID", baseCase.Attribute("CategoryId")?.Value);
+                heatingSystemCase.SetAttributeValue("CategoryID", baseCase?.Attribute("CategoryId")?.Value);
 
                 xentry.Add(heatingSystemCase);
                 xlist.Add(xentry);

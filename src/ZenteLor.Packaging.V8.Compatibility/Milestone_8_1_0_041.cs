@@ -61,7 +61,7 @@ namespace ZenteLor.Packaging.Compatibility
                     foreach (var regressionName in regressionNames)
                     {
                         var regressionTuple = new XElement(coreNs + "XEntry");
-                        var multiAnalysisTuple = new XElement("MultiAnalysisTuple");
+                        var multiAnalysisTuple = new XElement(ns + "MultiAnalysisTuple");
                         multiAnalysisTuple.SetAttributeValue("BaseAnalysis", regressionName);
                         regressionTuple.Add(multiAnalysisTuple);
                         regressionXList.Add(regressionTuple);

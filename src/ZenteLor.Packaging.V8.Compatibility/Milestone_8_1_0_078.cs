@@ -29,7 +29,7 @@ namespace ZenteLor.Packaging.Compatibility {
       XDocument uiDoc = null;
       if (projectPart.TryGetSupplement("ui.xml", ref data)) {
         using (MemoryStream ms = new MemoryStream(data.contents))
-        using (XmlReader xr = new XmlTextReader(ms))
+        using (XmlReader xr = new XmlTextReader(ms) { XmlResolver = null })
           uiDoc = XDocument.Load(xr);
       }
 

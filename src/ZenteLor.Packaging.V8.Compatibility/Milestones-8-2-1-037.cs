@@ -65,7 +65,8 @@ namespace ZenteLor.Packaging.Compatibility
 				baseCaseNode.SetAttributeValue("DescriptionType", udEnergyFuelModel.Attribute("BCType")?.Value);
 				baseCaseNode.SetAttributeValue("SelectedFuel", udEnergyFuelModel.Attribute("BCSelectedFuel")?.Value);
 				var bcFuelNode = (udEnergyFuelModel.Element(ns + "UDEnergyModelFuelModel.BCUserDefinedFuel"));
-				bcFuelNode.Name = "UDEnergyModelFuelCaseModel.UserDefinedFuel";
+				bcFuelNode.Name = ns + "UDEnergyModelFuelCaseModel.UserDefinedFuel";
+				bcFuelNode.Remove();
 				baseCaseNode.Add(bcFuelNode);
 
 				//Proposed case node
@@ -80,7 +81,8 @@ namespace ZenteLor.Packaging.Compatibility
 				proposedCaseNode.SetAttributeValue("OMSavingsCosts", udEnergyFuelModel.Attribute("PCOMSavingsCosts")?.Value);
 				proposedCaseNode.SetAttributeValue("SelectedFuel", udEnergyFuelModel.Attribute("PCSelectedFuel")?.Value);
 				var pcFuelNode = (udEnergyFuelModel.Element(ns + "UDEnergyModelFuelModel.PCUserDefinedFuel"));
-				pcFuelNode.Name = "UDEnergyModelFuelCaseModel.UserDefinedFuel";
+				pcFuelNode.Name = ns + "UDEnergyModelFuelCaseModel.UserDefinedFuel";
+				pcFuelNode.Remove();
 				proposedCaseNode.Add(pcFuelNode);
 
 				//Add

@@ -52,7 +52,7 @@ namespace ZenteLor.Packaging.Compatibility
 						}
 
 						// Update the independant columns in right order.
-						for (int i = 0; i < regressionSelecteVariable.Count; i++)
+						for (int i = 0; i < regressionSelecteVariable.Count && i < colForecasts.Count; i++)
 						{
 							if (regressionColumnIds[i] != independentColIds[i])
 							{

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -68,11 +69,13 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 				Hub("<NonRoutineAdjustment><NonRoutineAdjustmentLine/></NonRoutineAdjustment>")));
 
 			var list = Saved(package, "facility/Energy.xml").Descendants(E + "Sources").Single().Elements().Single();
-			Assert.Equal(("XList", "1", "Source"), (list.Name.LocalName, (string)list.Attribute("absCount"), list.Element("XEntry").Elements().Single().Name.LocalName));
+			Assert.Equal((C + "XList", "1", "Source"), (list.Name, (string)list.Attribute("absCount"), list.Element(C + "XEntry").Elements().Single().Name.LocalName));
 			var adjustment = SavedHub(package).Descendants(P + "NonRoutineAdjustment").Single();
-			Assert.NotNull(adjustment.Element("AdjustmentLine"));
+			Assert.NotNull(adjustment.Element(P + "AdjustmentLine"));
 			Assert.Equal(Enumerable.Range(1, 12).Select(m => m.ToString()), adjustment.Descendants(C + "MonthlyAdjustmentLine").Select(l => (string)l.Attribute("Month")));
 			Assert.NotNull(adjustment.Element(P + "NonRoutineAdjustment.MonthlyPeriodSpanSettings").Element(P + "PeriodSpanSettings"));
+			// Without a user-defined energy model, the adjustments are migrated all the same.
+			Assert.Equal(12, SavedHub(Apply("8.1.0.16", Package(Hub("<NonRoutineAdjustment/>")))).Descendants(C + "MonthlyAdjustmentLine").Count());
 		}
 
 		[Fact]
@@ -126,7 +129,7 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 			Assert.Equal("Shift", (string)column.Attribute("Name"));
 			var tuple = hub.Descendants(P + "FuelRegressionTuple").Single();
 			Assert.Null(tuple.Attribute("Regressions"));
-			Assert.Equal(new[] { "Gas", "Oil" }, tuple.Descendants("MultiAnalysisTuple").Select(t => (string)t.Attribute("BaseAnalysis")));
+			Assert.Equal(new[] { "Gas", "Oil" }, tuple.Descendants(P + "MultiAnalysisTuple").Select(t => (string)t.Attribute("BaseAnalysis")));
 		}
 
 		[Fact]
@@ -226,6 +229,7 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 			Assert.Equal("DailySolarRadiation.KWhm2", (string)Saved(package, "facility/Site.xml").Root.Element("{http://schemas.zentelor.net/dotret/v5/climate}Climate").Attribute("solarRadUnit"));
 			Assert.Empty(hub.Descendants(P + "GroupByColumn"));
 			var merged = hub.Descendants(P + "MergeColumnBehavior").Last();
+			Assert.Equal(C + "XEntry", merged.Parent.Name);
 			Assert.Equal(("gross", "4", "t1", "d1", "3"), ((string)merged.Attribute("CodeName"), (string)merged.Attribute(C + "id"), (string)merged.Attribute("SourceTable"), (string)merged.Attribute("SourceDataColumn"), (string)merged.Attribute("OriginColumn")));
 		}
 
@@ -241,13 +245,24 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 		}
 
 		[Theory]
-		[InlineData("<DicEntry key='0' value='50'/>", 50)]
+		[InlineData("<DicEntry key='0' value='50.5'/>", 50.5)]
 		[InlineData("", 100)]
 		public void EnergyProductionCostThresholdIsStoredPerJoule(string entry, double perMegaWattHour)
 		{
-			var package = Apply("8.2.0.1", Package(
-				Doc("facility/Statistical.xml", "http://schemas.zentelor.net/dotret/v5/risk", $"<sensitivityAnalysis><sensitivityAnalysis.Thresholds><Dic>{entry}</Dic></sensitivityAnalysis.Thresholds></sensitivityAnalysis>"),
-				Hub("<DataSummaryAnalysisGraph/>")));
+			// On a machine whose culture writes numbers with a decimal comma.
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			ProjectPackagePart package;
+			try
+			{
+				package = Apply("8.2.0.1", Package(
+					Doc("facility/Statistical.xml", "http://schemas.zentelor.net/dotret/v5/risk", $"<sensitivityAnalysis><sensitivityAnalysis.Thresholds><Dic>{entry}</Dic></sensitivityAnalysis.Thresholds></sensitivityAnalysis>"),
+					Hub("<DataSummaryAnalysisGraph/>")));
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 
 			var analysis = Saved(package, "facility/Statistical.xml").Root.Elements().Single();
 			Assert.Equal(perMegaWattHour / 3.6e9, (double)analysis.Attribute("EnergyProductionCostThreshold"), 15);
@@ -300,8 +315,9 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 			var model = Saved(package, "facility/Energy.xml").Descendants(E + "UDEnergyModelFuelModel").Single();
 			var baseCase = model.Element(E + "UDEnergyModelFuelModel.BaseCase").Element(E + "UDEnergyModelFuelCaseModel");
 			var proposedCase = model.Element(E + "UDEnergyModelFuelModel.ProposedCase").Element(E + "UDEnergyModelFuelCaseModel");
-			Assert.Equal(("10", "Gas", "b"), ((string)baseCase.Attribute("FuelConsumption"), (string)baseCase.Attribute("SelectedFuel"), (string)baseCase.Element("UDEnergyModelFuelCaseModel.UserDefinedFuel").Element(E + "Fuel").Attribute("Name")));
-			Assert.Equal(("8", "500", "p"), ((string)proposedCase.Attribute("FuelConsumption"), (string)proposedCase.Attribute("InitialCosts"), (string)proposedCase.Element("UDEnergyModelFuelCaseModel.UserDefinedFuel").Element(E + "Fuel").Attribute("Name")));
+			Assert.Equal(("10", "Gas", "b"), ((string)baseCase.Attribute("FuelConsumption"), (string)baseCase.Attribute("SelectedFuel"), (string)baseCase.Element(E + "UDEnergyModelFuelCaseModel.UserDefinedFuel").Element(E + "Fuel").Attribute("Name")));
+			Assert.Equal(("8", "500", "p"), ((string)proposedCase.Attribute("FuelConsumption"), (string)proposedCase.Attribute("InitialCosts"), (string)proposedCase.Element(E + "UDEnergyModelFuelCaseModel.UserDefinedFuel").Element(E + "Fuel").Attribute("Name")));
+			Assert.Empty(model.Elements(E + "UDEnergyModelFuelCaseModel.UserDefinedFuel"));
 			var hub = SavedHub(package);
 			Assert.Equal("d1", (string)hub.Descendants(P + "MergeColumnBehavior").Single().Attribute("OriginColumn"));
 			Assert.Equal(new[] { null, "x" }, hub.Descendants(P + "GroupByTable").Select(g => (string)g.Attribute("UserDefinedBeginDate")));
@@ -326,24 +342,26 @@ namespace ZenteLor.Packaging.Compatibility.Tests
 		{
 			var hub = SavedHub(Apply("8.2.1.58", Package(Hub(
 				@"<RegressionRoot c:id='5'><RegressionSelectedVariable Column='a'/><RegressionSelectedVariable Column='b'/><RegressionReferenceYear><ColumnForecast IndependentColumn='b'/><ColumnForecast IndependentColumn='x'/></RegressionReferenceYear></RegressionRoot>
+				<RegressionRoot c:id='6'><RegressionSelectedVariable Column='a'/><RegressionSelectedVariable Column='b'/><RegressionReferenceYear><ColumnForecast IndependentColumn='x'/></RegressionReferenceYear></RegressionRoot>
 				<Forecast Regression='5'><ColumnForecast IndependentColumn='y'/><ColumnForecast IndependentColumn='b'/></Forecast>"))));
 
-			Assert.Equal(new[] { "a", "b", "a", "b" }, hub.Descendants(P + "ColumnForecast").Select(c => (string)c.Attribute("IndependentColumn")));
+			Assert.Equal(new[] { "a", "b", "a", "a", "b" }, hub.Descendants(P + "ColumnForecast").Select(c => (string)c.Attribute("IndependentColumn")));
 		}
 
 		[Fact]
 		public void HeatingAndCoolingCasesTakeTheSystemTypeAndHeatingGetsAnAdvancedMethod()
 		{
 			var package = Apply("8.2.1.100", Package(Doc("facility/Energy.xml", EnergyNs,
-				"<HeatingSystem Type='3'><ClimateControlSystemCase Fuel='Gas' CategoryId='2'/><ClimateControlSystemCase/></HeatingSystem><CoolingSystem Type='2'><CoolingSystemCase/></CoolingSystem>")));
+				"<HeatingSystem Type='3'><ClimateControlSystemCase Fuel='Gas' CategoryId='2'/><ClimateControlSystemCase/></HeatingSystem><HeatingSystem Type='4'/><CoolingSystem Type='2'><CoolingSystemCase/></CoolingSystem>")));
 
 			var energy = Saved(package, "facility/Energy.xml");
 			Assert.Equal(new[] { "3", "3" }, energy.Descendants(E + "ClimateControlSystemCase").Select(c => (string)c.Attribute("Type")));
 			Assert.Equal("2", (string)energy.Descendants(E + "CoolingSystemCase").Single().Attribute("Type"));
-			var heating = energy.Descendants(E + "HeatingSystem").Single();
-			Assert.Equal("1", (string)heating.Attribute("SelectedMethod"));
-			var cases = heating.Element("HeatingSystem.Method2").Element(E + "AdvancedClimateControlSystem").Elements().Select(items => items.Descendants("HeatingSystemCase").Single());
-			Assert.All(cases, c => Assert.Equal(("Gas", "3", "2"), ((string)c.Attribute("Fuel"), (string)c.Attribute("Type"), (string)c.Attribute("CategoryID"))));
+			var heatings = energy.Descendants(E + "HeatingSystem").ToList();
+			Assert.Equal(new[] { "1", "1" }, heatings.Select(h => (string)h.Attribute("SelectedMethod")));
+			var cases = heatings.Select(h => h.Element(E + "HeatingSystem.Method2").Element(E + "AdvancedClimateControlSystem").Elements().Select(items => items.Element(C + "XList").Element(C + "XEntry").Element(E + "HeatingSystemCase")).ToList()).ToList();
+			Assert.All(cases[0], c => Assert.Equal(("Gas", "3", "2"), ((string)c.Attribute("Fuel"), (string)c.Attribute("Type"), (string)c.Attribute("CategoryID"))));
+			Assert.All(cases[1], c => Assert.Equal("Power.Kilowatt", (string)c.Attribute("CapacityUnit")));
 		}
 
 		[Fact]

@@ -17,24 +17,26 @@ namespace ZenteLor.Packaging.Compatibility
 				return;
 			}
 
+			var coreNs = (XNamespace)"http://schemas.zentelor.net/dotret/v5/core";
+
 			// Create XList container for child list
 			var energyElement = part.Document.Elements.FirstOrDefault(x => x.Name == "Energy");
-			if (energyElement is null) return;
-			var energyDoc = part.GetElementDocument(energyElement);
+			var energyDoc = energyElement is null ? null : part.GetElementDocument(energyElement);
 			XName energyModelName = (XNamespace)"http://schemas.zentelor.net/dotret/v5/energyModel" + "UserDefinedEnergyModel";
-			var energyModelSourceList = (XElement)energyDoc.Descendants(energyModelName).Nodes().FirstOrDefault();
+			var energyModelSourceList = (XElement)energyDoc?.Descendants(energyModelName).Nodes().FirstOrDefault();
 
-			if (energyModelSourceList is null) return;
-
-			var xList = new XElement("XList");
-			xList.Add(new XAttribute("seed", ""));
-			xList.Add(new XAttribute("absCount", 1));
-			var xEntry = new XElement("XEntry");
-			xEntry.Add(new XAttribute("key", ""));
-			xList.Add(xEntry);
-			xEntry.Add(energyModelSourceList.FirstNode);
-			energyModelSourceList.RemoveNodes();
-			energyModelSourceList.AddFirst(xList);
+			if (energyModelSourceList != null)
+			{
+				var xList = new XElement(coreNs + "XList");
+				xList.Add(new XAttribute("seed", ""));
+				xList.Add(new XAttribute("absCount", 1));
+				var xEntry = new XElement(coreNs + "XEntry");
+				xEntry.Add(new XAttribute("key", ""));
+				xList.Add(xEntry);
+				xEntry.Add(energyModelSourceList.FirstNode);
+				energyModelSourceList.RemoveNodes();
+				energyModelSourceList.AddFirst(xList);
+			}
 
 			// This will fix nonroutine adjusment structure for 
 			// backward compatibility
@@ -42,7 +44,6 @@ namespace ZenteLor.Packaging.Compatibility
 			if (hubElement is null) return;
 
 			var performanceNs = (XNamespace)"http://schemas.zentelor.net/dotret/v5/performance";
-			var coreNs = (XNamespace)"http://schemas.zentelor.net/dotret/v5/core";
 
 			var hubDoc = part.GetElementDocument(hubElement);
 			hubDoc?.Descendants(performanceNs + "NonRoutineAdjustmentLine")?.Execute(UpdateAdjusmentlines);
@@ -82,7 +83,7 @@ namespace ZenteLor.Packaging.Compatibility
 
 		void UpdateAdjusmentlines( XElement obj)
 		{
-			obj.Name = "AdjustmentLine";
+			obj.Name = obj.Name.Namespace + "AdjustmentLine";
 		}
 	}
 }
