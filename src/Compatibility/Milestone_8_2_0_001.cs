@@ -41,7 +41,7 @@ namespace ZenteLor.Packaging.Compatibility
 
                     var energyProdCost = dic.Elements().FirstOrDefault(x => x.Name.LocalName == "DicEntry" && x.Attribute("key")?.Value == ((int)StatisticalAnalysisIndicator.EnergyProductionCost).ToString())?.Attribute("value")?.Value;
 
-                    if (double.TryParse(energyProdCost, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var result))
+                    if (double.TryParse(energyProdCost, CultureInfo.InvariantCulture, out var result))
                     {
                         defaultEnergyCostThreshold = result;
                     }
