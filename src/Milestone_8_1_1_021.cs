@@ -23,7 +23,6 @@ namespace ZenteLor.Packaging.Compatibility
             if (perfHub != null)
             {
                 XNamespace perfNs = "http://schemas.zentelor.net/dotret/v5/performance";
-                _ = (XNamespace)"http://schemas.zentelor.net/dotret/v5/core";
 
                 var performanceHubModel = model.GetElementDocument(perfHub);
 

@@ -22,7 +22,6 @@ namespace ZenteLor.Packaging.Compatibility
             }
 
             XNamespace coreNs = "http://schemas.zentelor.net/dotret/v5/core";
-            _ = (XNamespace)"http://schemas.zentelor.net/dotret/v5/risk";
 
             // statistical node is the parent node of Sensitivity Analysis
             var statisticalNode = model.Document.Elements.FirstOrDefault(x => x.Name == "Statistical");

@@ -25,7 +25,6 @@ namespace ZenteLor.Packaging.Compatibility
             }
 
             XNamespace perfNs = "http://schemas.zentelor.net/dotret/v5/performance";
-            _ = (XNamespace)"http://schemas.zentelor.net/dotret/v5/core";
 
             var performanceHubModel = model.GetElementDocument(perfHub);
 
