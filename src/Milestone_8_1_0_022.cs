@@ -24,7 +24,7 @@ namespace ZenteLor.Packaging.Compatibility
 
 				var hubDoc = part.GetElementDocument(hubElement);
 				if (hubDoc is null) return;
-				hubDoc.Descendants(ns + "DurationColumnBehavior")!
+				hubDoc.Descendants(ns + "DurationColumnBehavior")
 					.Execute(AddDefaultDurationUnit);
 			}
 

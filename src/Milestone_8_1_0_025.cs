@@ -24,14 +24,14 @@ namespace ZenteLor.Packaging.Compatibility
 				var hubDoc = part.GetElementDocument(hubElement);
 				hubDoc?.Descendants(performanceNs + "RegressionDailyBaseline")?.Execute(baseline => {
 					baseline.Add(new XElement(performanceNs + "RegressionDailyBaseline.SeasonFullBaselineResultTable", 
-						new System.Xml.Linq.XElement(performanceNs + "BehavioralTable", new XAttribute("Id", System.Guid.NewGuid()),
-							new System.Xml.Linq.XElement(performanceNs + "BehavioralTable.Behaviors", new XElement(coreNs + "XList", new XAttribute("absCount", 0))))));
+						new XElement(performanceNs + "BehavioralTable", new XAttribute("Id", System.Guid.NewGuid()),
+							new XElement(performanceNs + "BehavioralTable.Behaviors", new XElement(coreNs + "XList", new XAttribute("absCount", 0))))));
 				});
 
 				hubDoc?.Descendants(performanceNs + "RegressionBaseline")?.Execute(baseline => {
 					baseline.Add(new XElement(performanceNs + "RegressionBaseline.SeasonFullBaselineResultTable", 
-						new System.Xml.Linq.XElement(performanceNs + "BehavioralTable", new XAttribute("Id", System.Guid.NewGuid()),
-							new System.Xml.Linq.XElement(performanceNs + "BehavioralTable.Behaviors", new XElement(coreNs + "XList", new XAttribute("absCount", 0))))));
+						new XElement(performanceNs + "BehavioralTable", new XAttribute("Id", System.Guid.NewGuid()),
+							new XElement(performanceNs + "BehavioralTable.Behaviors", new XElement(coreNs + "XList", new XAttribute("absCount", 0))))));
 
 				});
 			}

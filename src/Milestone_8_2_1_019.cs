@@ -70,14 +70,14 @@ namespace ZenteLor.Packaging.Compatibility
 
 			perfHubDoc.Descendants(ns + "SourceTable").Execute(table =>
 			{
-				if (table.Attribute("TableType")?.Value == 20480.ToString())
+				if (table.Attribute("TableType")?.Value == "20480")
 				{
 					var cat = table.Attribute("Category")?.Value;
 
 					if (!string.IsNullOrWhiteSpace(cat))
 					{
 						table.Descendants(ns + "SourceColumn").Execute(c => {
-							if (c.Attribute("Type")?.Value == 4399.ToString())
+							if (c.Attribute("Type")?.Value == "4399")
 							{
 								c.SetAttributeValue("Category", cat);
 							}
@@ -96,7 +96,7 @@ namespace ZenteLor.Packaging.Compatibility
 			{
 				table.Descendants(ns + "SourceColumn").Execute(c =>
 				{
-					if (c.Attribute("Type")?.Value == 4398.ToString())
+					if (c.Attribute("Type")?.Value == "4398")
 					{
 						var wasteType = c.Attribute("WasteType")?.Value;
 

@@ -33,7 +33,7 @@ namespace ZenteLor.Packaging.Compatibility
 			}
 		}
 
-		private static XNamespace PerfNs = (XNamespace)"http://schemas.zentelor.net/dotret/v5/performance";
+		private static XNamespace PerfNs = "http://schemas.zentelor.net/dotret/v5/performance";
 		private void ApplyMergeColumnBehaviorChange(XElement merge)
 		{
 			// This changed to support product type over the serialization of the column values
@@ -64,7 +64,7 @@ namespace ZenteLor.Packaging.Compatibility
 				baseCaseNode.SetAttributeValue("ElectricityUnit", udEnergyFuelModel.Attribute("ElectricityBCUnit")?.Value);
 				baseCaseNode.SetAttributeValue("DescriptionType", udEnergyFuelModel.Attribute("BCType")?.Value);
 				baseCaseNode.SetAttributeValue("SelectedFuel", udEnergyFuelModel.Attribute("BCSelectedFuel")?.Value);
-				var bcFuelNode = (udEnergyFuelModel.Element(ns + "UDEnergyModelFuelModel.BCUserDefinedFuel"));
+				var bcFuelNode = udEnergyFuelModel.Element(ns + "UDEnergyModelFuelModel.BCUserDefinedFuel");
 				bcFuelNode.Name = ns + "UDEnergyModelFuelCaseModel.UserDefinedFuel";
 				bcFuelNode.Remove();
 				baseCaseNode.Add(bcFuelNode);
@@ -80,7 +80,7 @@ namespace ZenteLor.Packaging.Compatibility
 				proposedCaseNode.SetAttributeValue("InitialCosts", udEnergyFuelModel.Attribute("PCInitialCosts")?.Value);
 				proposedCaseNode.SetAttributeValue("OMSavingsCosts", udEnergyFuelModel.Attribute("PCOMSavingsCosts")?.Value);
 				proposedCaseNode.SetAttributeValue("SelectedFuel", udEnergyFuelModel.Attribute("PCSelectedFuel")?.Value);
-				var pcFuelNode = (udEnergyFuelModel.Element(ns + "UDEnergyModelFuelModel.PCUserDefinedFuel"));
+				var pcFuelNode = udEnergyFuelModel.Element(ns + "UDEnergyModelFuelModel.PCUserDefinedFuel");
 				pcFuelNode.Name = ns + "UDEnergyModelFuelCaseModel.UserDefinedFuel";
 				pcFuelNode.Remove();
 				proposedCaseNode.Add(pcFuelNode);

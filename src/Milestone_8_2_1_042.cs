@@ -67,7 +67,7 @@ namespace ZenteLor.Packaging.Compatibility
 				document.Descendants(name).Execute(ChangeToEnum);
 		}
 
-		private static XNamespace PerfNs = (XNamespace)"http://schemas.zentelor.net/dotret/v5/performance";
-		private static XNamespace FondNs = (XNamespace)"http://schemas.zentelor.net/dotret/v5/common";
+		private static XNamespace PerfNs = "http://schemas.zentelor.net/dotret/v5/performance";
+		private static XNamespace FondNs = "http://schemas.zentelor.net/dotret/v5/common";
 	}
 }

@@ -39,11 +39,11 @@ namespace ZenteLor.Packaging.Compatibility
 					{
 						// Get regression column ids
 						var regressionSelecteVariable = regressionRoot.Descendants(perfNs + "RegressionSelectedVariable").ToList();
-						var regressionColumnIds = regressionSelecteVariable.Select(c => c.Attribute("Column")?.Value.ToString()).ToList();
+						var regressionColumnIds = regressionSelecteVariable.Select(c => c.Attribute("Column")?.Value).ToList();
 
 						// Get independant column ids
 						var colForecasts = columnForecastOwner.Descendants(perfNs + "ColumnForecast").ToList();
-						var independentColIds = colForecasts.Select(c => c.Attribute("IndependentColumn")?.Value.ToString()).ToList();
+						var independentColIds = colForecasts.Select(c => c.Attribute("IndependentColumn")?.Value).ToList();
 
 						// If the regressions columns and independant columns are consistent we skip
 						if (independentColIds.All(f => regressionColumnIds.Contains(f)))
