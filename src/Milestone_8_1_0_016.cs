@@ -46,9 +46,9 @@ namespace ZenteLor.Packaging.Compatibility
 			var performanceNs = (XNamespace)"http://schemas.zentelor.net/dotret/v5/performance";
 
 			var hubDoc = part.GetElementDocument(hubElement);
-			hubDoc?.Descendants(performanceNs + "NonRoutineAdjustmentLine")?.Execute(UpdateAdjusmentlines);
-			hubDoc?.Descendants(performanceNs + "NonRoutineAdjustment")?.Execute(nonRoutineAdjusment => {
-				AddMonthlyAdjustmentData(nonRoutineAdjusment);
+			hubDoc?.Descendants(performanceNs + "NonRoutineAdjustmentLine")?.Execute(UpdateAdjustmentLines);
+			hubDoc?.Descendants(performanceNs + "NonRoutineAdjustment")?.Execute(nonRoutineAdjustment => {
+				AddMonthlyAdjustmentData(nonRoutineAdjustment);
 			});
 
 			void AddMonthlyAdjustmentData(XElement routineElement)
@@ -81,7 +81,7 @@ namespace ZenteLor.Packaging.Compatibility
 			}
 		}
 
-		void UpdateAdjusmentlines( XElement obj)
+		void UpdateAdjustmentLines( XElement obj)
 		{
 			obj.Name = obj.Name.Namespace + "AdjustmentLine";
 		}

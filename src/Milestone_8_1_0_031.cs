@@ -29,10 +29,10 @@ namespace ZenteLor.Packaging.Compatibility
                     ; if (document is null) { return; }
                 document.Descendants(ns + "CombinedBaseline").Execute(baseline =>
                 {
-                    baseline_DailyResultTableAdd(baseline, "CombinedBaseline");
+                    AddDailyResultTable(baseline, "CombinedBaseline");
                 });
 
-                void baseline_DailyResultTableAdd(XElement baseline, string regressionTypeString)
+                void AddDailyResultTable(XElement baseline, string regressionTypeString)
                 {
                     const string dailyResultTable = "DailyResultTable";
 

@@ -49,8 +49,8 @@ namespace ZenteLor.Packaging.Compatibility {
 
       void UpdateWeatherTable(string uiKey, XElement behavioralTableEle) {
         var behaviorsListEle = behavioralTableEle.Element(ns + "BehavioralTable.Behaviors")?.Element(coreNs + "XList");
-        var columbBehaviorEle = behaviorsListEle != null ? behaviorsListEle.Descendants(ns + "SourceColumnBehavior").FirstOrDefault() : null;
-        var columnListEle = columbBehaviorEle?.Element(ns + "SourceColumnBehavior.Columns")?.Element(coreNs + "XList");
+        var columnBehaviorEle = behaviorsListEle != null ? behaviorsListEle.Descendants(ns + "SourceColumnBehavior").FirstOrDefault() : null;
+        var columnListEle = columnBehaviorEle?.Element(ns + "SourceColumnBehavior.Columns")?.Element(coreNs + "XList");
         if (columnListEle == null)
           return;
 
@@ -62,14 +62,14 @@ namespace ZenteLor.Packaging.Compatibility {
         sourceColumn.SetAttributeValue("CodeName", "end_time");
         sourceColumn.SetAttributeValue("Type", 1026); // Type is Time
         sourceColumn.SetAttributeValue("DecimalCount", 0);
-        sourceColumn.SetAttributeValue("SourceColumnBehavior", columbBehaviorEle.Attribute(coreIdAtt).Value);
+        sourceColumn.SetAttributeValue("SourceColumnBehavior", columnBehaviorEle.Attribute(coreIdAtt).Value);
 
         columnListEle.Add(new XElement(coreNs + "XEntry", sourceColumn));
 
         XElement beginCol = null;
         if (!Guid.TryParse(beginCol?.Attribute("Id")?.Value, out var beginId))
           beginId = default;
-        foreach (var srcCol in columbBehaviorEle.Descendants(ns + "SourceColumn")) {
+        foreach (var srcCol in columnBehaviorEle.Descendants(ns + "SourceColumn")) {
           if (int.TryParse(srcCol.Attribute("Type")?.Value, out var type) && type == 1025 /* Time Stamp */) {
             beginCol = srcCol;
             Guid.TryParse(beginCol.Attribute("Id")?.Value, out beginId);
@@ -91,7 +91,7 @@ namespace ZenteLor.Packaging.Compatibility {
         durationCol.SetAttributeValue("Id", newDurationId.ToString("N"));
         durationCol.SetAttributeValue("BeginColumn", beginCol.Attribute(coreIdAtt).Value);
         durationCol.SetAttributeValue("EndColumn", sourceColumn.Attribute(coreIdAtt).Value);
-        durationCol.SetAttributeValue("DependOn", columbBehaviorEle.Attribute(coreIdAtt).Value);
+        durationCol.SetAttributeValue("DependOn", columnBehaviorEle.Attribute(coreIdAtt).Value);
         durationCol.SetAttributeValue("ColumnDependencies", $"{beginCol.Attribute(coreIdAtt).Value},{sourceColumn.Attribute(coreIdAtt).Value}");
         behaviorsListEle.Add(new XElement(coreNs + "XEntry", durationCol));
 
@@ -123,8 +123,8 @@ namespace ZenteLor.Packaging.Compatibility {
                   visibilities.Insert(orderIds.IndexOf(beginId) + 2, 1);
 
                   orderEle.SetAttributeValue("value", ToGuidString(orderIds));
-                  widthEle.SetAttributeValue("value", ToGuidString(widths));
-                  visibleEle.SetAttributeValue("value", ToGuidString(visibilities));
+                  widthEle.SetAttributeValue("value", ToInt32String(widths));
+                  visibleEle.SetAttributeValue("value", ToInt32String(visibilities));
                   data.contents = Encoding.UTF8.GetBytes(uiDoc.ToString());
                   projectPart.SetSupplement(data.name, data.contents);
                   return;
@@ -202,15 +202,15 @@ namespace ZenteLor.Packaging.Compatibility {
 
       DateTime ExtendRowsByOneDay(Guid sourceTableId, XElement behavioralTableEle) {
         var behaviorsListEle = behavioralTableEle.Element(ns + "BehavioralTable.Behaviors")?.Element(coreNs + "XList");
-        var columbBehaviorEle = behaviorsListEle != null ? behaviorsListEle.Descendants(ns + "SourceColumnBehavior").FirstOrDefault() : null;
-        var columnListEle = columbBehaviorEle?.Element(ns + "SourceColumnBehavior.Columns")?.Element(coreNs + "XList");
+        var columnBehaviorEle = behaviorsListEle != null ? behaviorsListEle.Descendants(ns + "SourceColumnBehavior").FirstOrDefault() : null;
+        var columnListEle = columnBehaviorEle?.Element(ns + "SourceColumnBehavior.Columns")?.Element(coreNs + "XList");
         if (columnListEle == null)
           return default;
 
         string endCodeName = null;
         Guid endId = default;
 
-        foreach (var srcCol in columbBehaviorEle.Descendants(ns + "SourceColumn")) {
+        foreach (var srcCol in columnBehaviorEle.Descendants(ns + "SourceColumn")) {
           if (srcCol.Attribute("CodeName")?.Value == "end_time") {
             Guid.TryParse(srcCol.Attribute("Id")?.Value, out endId);
           }
@@ -267,7 +267,7 @@ namespace ZenteLor.Packaging.Compatibility {
       }
     }
 
-    public string ToGuidString(IReadOnlyList<int> value) {
+    public string ToInt32String(IReadOnlyList<int> value) {
       if (value == null || value.Count == 0) return null;
 
       StringBuilder toString = new();

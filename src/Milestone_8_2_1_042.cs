@@ -63,11 +63,11 @@ namespace ZenteLor.Packaging.Compatibility
 				element.SetAttributeValue("Variation", isArrowUp ? "1" : "0");
 			}
 
-			XName name = FondNs + "DashboardCustomIdeogramPart";
+			XName name = CommonNs + "DashboardCustomIdeogramPart";
 				document.Descendants(name).Execute(ChangeToEnum);
 		}
 
 		private static XNamespace PerfNs = "http://schemas.zentelor.net/dotret/v5/performance";
-		private static XNamespace FondNs = "http://schemas.zentelor.net/dotret/v5/common";
+		private static XNamespace CommonNs = "http://schemas.zentelor.net/dotret/v5/common";
 	}
 }

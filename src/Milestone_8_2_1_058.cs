@@ -38,8 +38,8 @@ namespace ZenteLor.Packaging.Compatibility
 					void UpdateColumnForecast(XElement columnForecastOwner, XElement regressionRoot)
 					{
 						// Get regression column ids
-						var regressionSelecteVariable = regressionRoot.Descendants(perfNs + "RegressionSelectedVariable").ToList();
-						var regressionColumnIds = regressionSelecteVariable.Select(c => c.Attribute("Column")?.Value).ToList();
+						var regressionSelectedVariables = regressionRoot.Descendants(perfNs + "RegressionSelectedVariable").ToList();
+						var regressionColumnIds = regressionSelectedVariables.Select(c => c.Attribute("Column")?.Value).ToList();
 
 						// Get independant column ids
 						var colForecasts = columnForecastOwner.Descendants(perfNs + "ColumnForecast").ToList();
@@ -52,7 +52,7 @@ namespace ZenteLor.Packaging.Compatibility
 						}
 
 						// Update the independant columns in right order.
-						for (int i = 0; i < regressionSelecteVariable.Count && i < colForecasts.Count; i++)
+						for (int i = 0; i < regressionSelectedVariables.Count && i < colForecasts.Count; i++)
 						{
 							if (regressionColumnIds[i] != independentColIds[i])
 							{
@@ -71,10 +71,10 @@ namespace ZenteLor.Packaging.Compatibility
 
 							static bool isReg(XElement regression, XNamespace coreNs, string regId = null) => regression.Attribute(coreNs + "id")?.Value == regId;
 
-							var mathcingRegressionRoot = regRoots.FirstOrDefault(r => isReg(r, coreNs, regId));
-							if (mathcingRegressionRoot != null)
+							var matchingRegressionRoot = regRoots.FirstOrDefault(r => isReg(r, coreNs, regId));
+							if (matchingRegressionRoot != null)
 							{
-								UpdateColumnForecast(forecast, mathcingRegressionRoot);
+								UpdateColumnForecast(forecast, matchingRegressionRoot);
 							}
 						}
 					}
