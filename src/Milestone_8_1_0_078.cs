@@ -224,7 +224,7 @@ namespace ZenteLor.Packaging.Compatibility {
 
         var dataPackage = store.GetDataPackage(sourceTableId);
 
-        tableIndexPart.Document.DataPackages.First(p => p.Id == sourceTableId).Columns.Add(new ZenteLor.Packaging.V8.ContentTableIndexPackagePart.TableIndexColumn() {
+        tableIndexPart.Document.DataPackages.First(p => p.Id == sourceTableId).Columns.Add(new ContentTableIndexPackagePart.TableIndexColumn() {
           Id = endId,
           Name = "end_time",
           Type = StoreDataType.Time
